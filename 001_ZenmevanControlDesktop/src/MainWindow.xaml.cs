@@ -641,7 +641,7 @@ public partial class MainWindow : Window
         ReviewCheck.IsChecked = false;
         try
         {
-            await SendFrameAsync(new TerminalClientMessage("run", Command: command, CommandId: draftId));
+            await SendFrameAsync(new TerminalClientMessage("run", Command: command, DraftId: draftId));
             AssistantMessageText.Text = "Command sent for execution. Watch the terminal for output.";
         }
         catch (Exception exception)
@@ -739,7 +739,7 @@ public partial class MainWindow : Window
         }
         // The login window becomes the application's main window before this one closes, so
         // closing this window does not end the application.
-        var login = new LoginWindow(passwordRequired: false, message);
+        var login = new LoginWindow(restoreSession: false, message);
         Application.Current.MainWindow = login;
         login.Show();
         Close();
@@ -774,7 +774,7 @@ public partial class MainWindow : Window
         {
             return;
         }
-        var login = new LoginWindow(passwordRequired: false);
+        var login = new LoginWindow(restoreSession: false);
         Application.Current.MainWindow = login;
         login.Show();
         Close();

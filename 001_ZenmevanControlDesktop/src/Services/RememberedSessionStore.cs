@@ -66,6 +66,47 @@ public sealed class RememberedSessionStore(string? directory = null, TimeProvide
         }
     }
 
+    public bool TryRestore(Uri gateway, CookieContainer cookies, out string? username)
+    {
+        username = null;
+        if (!TryGateway(gateway, out var canonical)) return false;
+        var path = SessionPath(canonical);
+        byte[]? json = null, protectedBytes = null;
+        try
+        {
+            if (!File.Exists(path)) return false;
+            // The size is checked before reading, so an oversized file is never loaded whole.
+            if (new FileInfo(path).Length > MaximumFileBytes) return Discard(path);
+            protectedBytes = File.ReadAllBytes(path);
+            json = ProtectedData.Unprotect(protectedBytes, Entropy(canonical), DataProtectionScope.CurrentUser);
+            var saved = JsonSerializer.Deserialize<SavedSession>(json);
+            // Anything TrySave would not have written discards the file instead of half-restoring
+            // a session.
+            if (saved is null || saved.Version != 1 || saved.Gateway != canonical ||
+                string.IsNullOrWhiteSpace(saved.Username) || saved.Username.Length > 100 ||
+                saved.Cookies is null || !ValidCookies(saved.Cookies))
+                return Discard(path);
+            // Added against the gateway without a Domain attribute, each cookie stays host-only, as
+            // the gateway set it, with the gateway's host as its domain.
+            foreach (var cookie in saved.Cookies)
+                cookies.Add(gateway, new Cookie(cookie.Name, cookie.Value, "/")
+                {
+                    Secure = true,
+                    HttpOnly = true,
+                    Expires = DateTimeOffset.FromUnixTimeMilliseconds(cookie.ExpiresAt).UtcDateTime
+                });
+            username = saved.Username;
+            return true;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
+            CryptographicException or ArgumentException or CookieException or JsonException) { return Discard(path); }
+        finally
+        {
+            if (json is not null) CryptographicOperations.ZeroMemory(json);
+            if (protectedBytes is not null) CryptographicOperations.ZeroMemory(protectedBytes);
+        }
+    }
+
     public void Clear(Uri gateway)
     {
         if (!TryGateway(gateway, out var canonical)) return;
