@@ -40,10 +40,10 @@ switch (args)
             Console.Error.WriteLine("The output schema file was not found.");
             return 1;
         }
-        // The model is not rebuilt either: the operator's request, after the prompt's
-        // "Request: " line, comes back as the command, unchanged.
-        var marker = prompt.LastIndexOf("Request: ", StringComparison.Ordinal);
-        var command = (marker < 0 ? prompt : prompt[(marker + "Request: ".Length)..]).Trim();
+        // The model is not rebuilt either: the operator's text, after the prompt's first
+        // "Request: " line, comes back as the command unchanged.
+        var marker = prompt.IndexOf("\nRequest: ", StringComparison.Ordinal);
+        var command = (marker < 0 ? prompt : prompt[(marker + "\nRequest: ".Length)..]).Trim();
         Console.WriteLine(new JsonObject
         {
             ["command"] = command,
