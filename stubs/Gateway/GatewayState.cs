@@ -65,8 +65,8 @@ public sealed class GatewayState
         return challenge;
     }
 
-    /// <summary>A spent or expired challenge is gone, so it can't be answered twice.</summary>
-    public Challenge? TakeChallenge(string id)
+    /// <summary>An expired challenge is dropped here, and a spent one by SpendChallenge, so neither answers again.</summary>
+    public Challenge? LiveChallenge(string id)
     {
         if (!_challenges.TryGetValue(id, out var challenge)) return null;
         if (challenge.ExpiresAt > DateTimeOffset.UtcNow) return challenge;

@@ -32,7 +32,7 @@ app.MapPost("api/auth/verify", (VerifyRequest request, GatewayState state, HttpC
 {
     lock (state.Sync)
     {
-        var challenge = state.TakeChallenge(request.ChallengeId);
+        var challenge = state.LiveChallenge(request.ChallengeId);
         if (challenge is null) return Error(401, "challenge_expired", "This sign-in has expired. Sign in again.");
         var account = challenge.Account;
         var code = request.Code.Trim();
