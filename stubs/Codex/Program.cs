@@ -32,7 +32,9 @@ switch (args)
         File.Delete(auth);
         Console.WriteLine("Successfully logged out");
         return 0;
-    case ["exec", .., var prompt]:
+    case ["exec", .., "-"]:
+        // "-" means the prompt comes on standard input; it is read first, as a pipe's writer expects.
+        var prompt = Console.In.ReadToEnd();
         if (!File.Exists(auth)) { Console.Error.WriteLine("Not logged in. Run codex login first."); return 1; }
         var schema = Array.IndexOf(args, "--output-schema");
         if (schema < 0 || schema + 1 >= args.Length || !File.Exists(args[schema + 1]))
@@ -52,7 +54,7 @@ switch (args)
         }.ToJsonString());
         return 0;
     default:
-        Console.Error.WriteLine("The Codex stand-in answers only login, login status, logout and exec.");
+        Console.Error.WriteLine("The Codex stand-in answers only login, login status, logout and exec with the prompt on standard input (-).");
         return 2;
 }
 
