@@ -40,8 +40,10 @@ public partial class App : Application
             // loaded.
             Dispatcher.BeginInvoke(async () =>
             {
-                await desktop.TerminalSmokeAsync(Path.GetFullPath(e.Args[smokeFlag + 1]));
-                Shutdown();
+                // Shut down even when the run throws (such as a report path it cannot write), so an
+                // automated run never hangs.
+                try { await desktop.TerminalSmokeAsync(Path.GetFullPath(e.Args[smokeFlag + 1])); }
+                finally { Shutdown(); }
             });
         }
         int screenshotFlag = Array.IndexOf(e.Args, "--screenshot");
