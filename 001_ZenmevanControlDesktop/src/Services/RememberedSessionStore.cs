@@ -27,7 +27,7 @@ public sealed class RememberedSessionStore(string? directory = null, TimeProvide
         try
         {
             if (string.IsNullOrWhiteSpace(username) || username.Length > 100) return Discard(path);
-            var captured = cookies.GetCookies(gateway).Cast<Cookie>().Where(c => IsSessionCookieName(c.Name)).ToArray();
+            var captured = cookies.GetCookies(gateway).Where(c => IsSessionCookieName(c.Name)).ToArray();
             // Any captured cookie without Secure, HttpOnly, root path, exact host domain, no port
             // and an explicit expiry rejects the whole session and deletes the saved file.
             if (captured.Any(c => !c.Secure || !c.HttpOnly || c.Path != "/" ||
